@@ -899,7 +899,7 @@ namespace W509CS {
 
 			for ( int i = 0; i < n; i++ ) {
 				if ( mem[i] != buf[i] ) {
-					status += 1;
+					status |= 1;
 				}
 			}
 
@@ -911,7 +911,7 @@ namespace W509CS {
 				buf = new_memory.DataMem;
 				for ( int i = 0; i < n; i++ ) {
 					if ( mem[i] != buf[i] ) {
-						status += 2;
+						status |= 2;
 					}
 				}
 			}
@@ -922,7 +922,7 @@ namespace W509CS {
 			buf = new_memory.ConfMem;
 			for ( int i = 0; i < 4; i++ ) {
 				if ( ( buf[i] & TargetDevice.UIDMask ) != ( mem[i] & TargetDevice.UIDMask ) ) {
-					status += 4;
+					status |= 4;
 				}
 			}
 

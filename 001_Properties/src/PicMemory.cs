@@ -229,7 +229,8 @@ namespace W509CS
                   & Device.ConfMask[1]);
             }
             WriteData(hex, (uint)Device.ConfAddr[0], conf, Device.ProgMask, 0, len);
-            WriteData(hex, (uint)Device.DataAddr, DataMem, Device.DataMask, 0, 0);
+            if (Device.DataSize > 0)
+                WriteData(hex, (uint)Device.DataAddr, DataMem, Device.DataMask, 0, 0);
             sw.WriteLine(":00000001FF");
 
             return true;

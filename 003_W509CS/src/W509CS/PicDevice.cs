@@ -2,7 +2,7 @@ using System;
 using System.Collections;
 using Strings = W509CS.Properties.Resources;
 
-namespace W509CS
+namespace W509VCS
 {
     enum PGTYPE {
         Internal08,

@@ -1,6 +1,6 @@
 using System.IO;
 
-namespace W509CS {
+namespace W509VCS {
     internal class PicMemory {
 
         public PicDevice Device { get; private set; }

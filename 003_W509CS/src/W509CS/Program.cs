@@ -1,7 +1,7 @@
 using System;
 using System.Windows.Forms;
 
-namespace W509CS {
+namespace W509VCS {
 	static class Program {
 		/// <summary>
 		/// アプリケーションのメイン エントリ ポイントです。

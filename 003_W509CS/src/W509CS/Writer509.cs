@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 
-namespace W509CS {
+namespace W509VCS {
 
     enum OptCommand { Read, Save, Verify, Erase, BlankCheck, DumpMemory };
 

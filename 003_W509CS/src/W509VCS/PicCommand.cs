@@ -2,7 +2,7 @@ using System;
 using System.IO.Ports;
 using System.Text;
 
-namespace W509CS {
+namespace W509VCS {
 	class PicCommand {
 
 		#region Constant
