@@ -88,23 +88,25 @@ namespace W509CS
             return result;
         }
 
-        bool OpenHex(string file)
+        bool RunFileJob(string file, string done, string failed, Func<bool> job)
         {
-            writer.TargetDevice = (PicDevice)comboBoxDevice.SelectedItem;
             try
             {
-                if (writer.LoadHex(new StreamReader(file)))
-                {
-                    AppendLog("Loaded " + file);
-                    return true;
-                }
-                AppendLog("Error: Cannot load " + file);
+                bool result = job();
+                AppendLog((result ? done : failed) + file);
+                return result;
             }
             catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
             {
                 AppendLog("Error: " + e.Message);
+                return false;
             }
-            return false;
+        }
+
+        bool OpenHex(string file)
+        {
+            writer.TargetDevice = (PicDevice)comboBoxDevice.SelectedItem;
+            return RunFileJob(file, "Loaded ", "Error: Cannot load ", () => writer.LoadHex(new StreamReader(file)));
         }
 
         bool SaveHex(string file)
@@ -114,20 +116,18 @@ namespace W509CS
                 AppendLog("Error: No memory image to save.");
                 return false;
             }
-            try
-            {
-                if (writer.SaveHex(new StreamWriter(file)))
-                {
-                    AppendLog("Saved " + file);
-                    return true;
-                }
-                AppendLog("Error: Cannot save " + file);
-            }
-            catch (Exception e) when (e is IOException || e is UnauthorizedAccessException)
-            {
-                AppendLog("Error: " + e.Message);
-            }
-            return false;
+            return RunFileJob(file, "Saved ", "Error: Cannot save ", () => writer.SaveHex(new StreamWriter(file)));
+        }
+
+        // the HEX file chosen in the dialog, or null; its folder is kept in CurDir
+        string AskHexFile(FileDialog dialog)
+        {
+            dialog.Filter = "HEX files (*.hex)|*.hex|All files (*.*)|*.*";
+            dialog.InitialDirectory = Settings.Default.CurDir;
+            if (dialog.ShowDialog(this) != DialogResult.OK)
+                return null;
+            Settings.Default.CurDir = Path.GetDirectoryName(dialog.FileName);
+            return dialog.FileName;
         }
 
         bool ShowDump()
@@ -254,26 +254,16 @@ namespace W509CS
 
         private void buttonOpen_Click(object sender, EventArgs e)
         {
-            OpenFileDialog dialog = new OpenFileDialog();
-            dialog.Filter = "HEX files (*.hex)|*.hex|All files (*.*)|*.*";
-            dialog.InitialDirectory = Settings.Default.CurDir;
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-            {
-                Settings.Default.CurDir = Path.GetDirectoryName(dialog.FileName);
-                OpenHex(dialog.FileName);
-            }
+            string file = AskHexFile(new OpenFileDialog());
+            if (file != null)
+                OpenHex(file);
         }
 
         private void buttonSave_Click(object sender, EventArgs e)
         {
-            SaveFileDialog dialog = new SaveFileDialog();
-            dialog.Filter = "HEX files (*.hex)|*.hex|All files (*.*)|*.*";
-            dialog.InitialDirectory = Settings.Default.CurDir;
-            if (dialog.ShowDialog(this) == DialogResult.OK)
-            {
-                Settings.Default.CurDir = Path.GetDirectoryName(dialog.FileName);
-                SaveHex(dialog.FileName);
-            }
+            string file = AskHexFile(new SaveFileDialog());
+            if (file != null)
+                SaveHex(file);
         }
 
         private void buttonDump_Click(object sender, EventArgs e)
