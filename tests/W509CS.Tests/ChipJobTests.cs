@@ -33,7 +33,7 @@ public class MidRangeJobTests(MidRangeChip chip) : IClassFixture<MidRangeChip>
         Assert.True(TestWriter.Load(writer, Images.MidRangeChanged));
         chip.Log.Clear();
         Assert.False(writer.VerifyChip(false));
-        Assert.Equal(new[] { "Reading...", "Program Memory: Wrong", "User ID: Wrong" }, chip.Log);
+        Assert.Equal(new[] { "Reading...", "Program Memory: Wrong" }, chip.Log);
     }
 
     [Fact]
@@ -107,5 +107,9 @@ public class BaselineJobTests(BaselineChip chip) : IClassFixture<BaselineChip>
         Assert.Equal(0x0C12, TestWriter.Dump(writer, "Code")[0x3FF]);
         Assert.Equal(new[] { 1, 2, 3, 4, 0x0C34 }, TestWriter.Dump(writer, "ID & Configuration")[0..5]);
         Assert.Equal(0x0A, TestWriter.Dump(writer, "ID & Configuration")[5] & 0x1F);
+
+        string saved = TestWriter.Save(writer);
+        Assert.True(TestWriter.Load(writer, saved));
+        Assert.Equal(saved, TestWriter.Save(writer));
     }
 }

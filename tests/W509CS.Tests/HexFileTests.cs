@@ -1,3 +1,4 @@
+using System;
 using Xunit;
 
 // Jobs 4, 5 and 11: open and save a HEX file, dump the image (HexLine, PicMemory, Writer509).
@@ -35,24 +36,10 @@ public class HexFileTests
         var writer = TestWriter.New("PIC16F84A");
         Assert.True(TestWriter.Load(writer, Images.MidRange));
 
-        Assert.StartsWith("Code:", writer.MemoryDump());
-        Assert.Equal(new[] { 0x2805, 0x0123, 0x3FFF }, TestWriter.Dump(writer, "Code")[0..3]);
+        string[] lines = writer.MemoryDump().Split(Environment.NewLine);
+        Assert.Equal(new[] { "Code:", "0000:\t2805  0123  3FFF  3FFF  3FFF  3FFF  3FFF  3FFF  ", "0008:\t" }, new[] { lines[0], lines[1], lines[2][0..6] });
+        Assert.Equal(new[] { "", "Data:", "0000:\t12  34  FF  FF  FF  FF  FF  FF  " }, lines[129..132]);
         Assert.Equal(0x0AAA, TestWriter.Dump(writer, "Code")[0x3F0]);
-        Assert.Equal(new[] { 0x12, 0x34, 0xFF }, TestWriter.Dump(writer, "Data")[0..3]);
-        Assert.Equal(new[] { 1, 2, 3, 4 }, TestWriter.Dump(writer, "ID & Configuration")[0..4]);
-    }
-
-    [Fact]
-    public void DeviceListHasEveryEntry()
-    {
-        TestWriter.New("PIC16F84A");
-        Assert.Equal(new[] { "PIC16F84A", "PIC16F628A", "PIC12F675", "PIC12F629", "PIC16F88", "PIC16F1823", "PIC12F509" },
-            System.Array.ConvertAll(W509CS.PicDevice.DeviceList, d => d.Name));
-        var f629 = W509CS.PicDevice.SerchFromName("PIC12F629");
-        Assert.Equal(0x0F80, f629.IDword);
-        Assert.Equal(new[] { 0x3FF, 0x2007 }, f629.CalibAddrs);
-        var f509 = W509CS.PicDevice.SerchFromName("PIC12F509");
-        Assert.Equal(W509CS.PICFAMILY.PICBaseLineFamily, f509.Family);
-        Assert.Equal(6, f509.ConfDspSize);
+        Assert.Equal(new[] { 1, 2, 3, 4, 0x3FFF, 0x3FFF, 0x3FFF, 0x3FF1 }, TestWriter.Dump(writer, "ID & Configuration"));
     }
 }

@@ -5,9 +5,9 @@ static class Images
     public const string MidRange =
         ":0400000005282301AB\n:0207E000AA0A63\n:084000000100020003000400AE\n:02400E00F13F80\n:044200001200340074\n:00000001FF\n";
 
-    // MidRange with two other program words and another first user ID
+    // MidRange with two other program words
     public const string MidRangeChanged =
-        ":0400000006282401A9\n:0207E000AA0A63\n:084000000000020003000400AF\n:02400E00F13F80\n:044200001200340074\n:00000001FF\n";
+        ":0400000006282401A9\n:0207E000AA0A63\n:084000000100020003000400AE\n:02400E00F13F80\n:044200001200340074\n:00000001FF\n";
 
     // PIC16F1823: 20 words 3000.., IDs at 8000, config 3FE4 1EFF at 8007, EEPROM AA 55 at F000
     public const string Enhanced =

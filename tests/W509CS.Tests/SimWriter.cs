@@ -46,7 +46,13 @@ static class TestWriter
 {
     static TestWriter()
     {
-        PicDevice.LoadList(new StreamReader(Path.Combine(AppContext.BaseDirectory, "PicDevice.txt")));
+        LoadDevices();
+    }
+
+    // Loads the shipped device file, as FormMain does.
+    internal static bool LoadDevices()
+    {
+        return PicDevice.LoadList(new StreamReader(Path.Combine(AppContext.BaseDirectory, "PicDevice.txt")));
     }
 
     internal static Writer509 New(string device)
