@@ -132,9 +132,11 @@ namespace W509CS
 
         bool ShowDump()
         {
-            FormDump formDump = new FormDump();
-            formDump.StrDump = writer.MemoryDump();
-            formDump.ShowDialog(this);
+            using (FormDump formDump = new FormDump())
+            {
+                formDump.StrDump = writer.MemoryDump();
+                formDump.ShowDialog(this);
+            }
             return true;
         }
 

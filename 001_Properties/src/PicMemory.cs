@@ -80,7 +80,11 @@ namespace W509CS
                 if (offset < Device.DataSize)
                 {
                     for (i = 0; i < word.Length; i++)
+                    {
+                        if (offset >= Device.DataSize)
+                            return false;
                         DataMem[offset++] = word[i];
+                    }
 
                     if (offset > m_dataSize)
                     {
@@ -104,7 +108,11 @@ namespace W509CS
                     if (offset < Device.ConfDspSize)
                     {
                         for (i = 0; i < word.Length; i++)
+                        {
+                            if (offset >= Device.ConfDspSize)
+                                return false;
                             ConfMem[offset++] = word[i];
+                        }
 
                         if (offset > m_configSize)
                         {

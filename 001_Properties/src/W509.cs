@@ -214,8 +214,8 @@ namespace W509CS
             ConfDspSize = 8;
             ConfAddr = new int[] { 0x2007 };
             ConfMask = new short[] { 0x3fff };
-            CalibAddrs = null;
-            CalibMasks = null;
+            CalibAddrs = new int[0];
+            CalibMasks = new short[0];
             ProgType = PGTYPE.Internal08;
             ProgTypeC = PGTYPE.Internal08;
             ProgWait = 40;
@@ -258,6 +258,8 @@ namespace W509CS
                 ln = sr.ReadLine();
                 char[] delimiterChars = { ' ', '\t' };
                 string[] words = ln.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
+                if (words.Length == 0)
+                    continue;
                 if (words[0] == "End")
                     break;
 
@@ -403,8 +405,8 @@ namespace W509CS
                     {
                         ln = sr.ReadLine();
                         words = ln.Split(delimiterChars, StringSplitOptions.RemoveEmptyEntries);
-                    } while ((sr.Peek() >= 0) && !words[0].Equals("Begin", System.StringComparison.OrdinalIgnoreCase));
-                    if (words[0].Equals("Begin", System.StringComparison.OrdinalIgnoreCase) && (words.Length > 1))
+                    } while ((sr.Peek() >= 0) && (words.Length == 0 || !words[0].Equals("Begin", System.StringComparison.OrdinalIgnoreCase)));
+                    if ((words.Length > 1) && words[0].Equals("Begin", System.StringComparison.OrdinalIgnoreCase))
                     {
                         PicDevice d = PicDevice.Load(words[1], sr);
                         if (d == null)

@@ -27,6 +27,22 @@ public class DeviceListTests
     }
 
     [Fact]
+    public void BlankLinesAreSkippedAndCalibrationIsOptional()
+    {
+        byte[] list = Encoding.ASCII.GetBytes("Begin PIC16F84A\nDeviceIDWord 0560\n \t\nProgramMemorySize 1024\nEEDataMemorySize 64\nEnd\n\nBegin PIC16F628A\nEnd\n\n");
+        try
+        {
+            Assert.True(PicDevice.LoadList(new StreamReader(new MemoryStream(list))));
+            Assert.Equal(new[] { "PIC16F84A", "PIC16F628A" }, Array.ConvertAll(PicDevice.DeviceList, d => d.Name));
+            Assert.True(TestWriter.Load(TestWriter.New("PIC16F84A"), Images.MidRange));
+        }
+        finally
+        {
+            TestWriter.LoadDevices();
+        }
+    }
+
+    [Fact]
     public void UnknownKeywordFailsTheLoad()
     {
         byte[] list = Encoding.ASCII.GetBytes("Begin PIC16F84A\nDeviceIDWord 0560\nColour Blue\nEnd\n");

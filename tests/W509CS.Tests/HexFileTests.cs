@@ -25,6 +25,8 @@ public class HexFileTests
     [InlineData(":04000000052G2301AB\n:00000001FF\n")]  // bad hex digit
     [InlineData(":0500000005282301AB\n:00000001FF\n")]  // length
     [InlineData(":03000000052823AD\n:00000001FF\n")]    // odd byte count
+    [InlineData(":04427E0012003400F6\n:00000001FF\n")]  // EEPROM record past the end
+    [InlineData(":04400E00F13FFF3F40\n:00000001FF\n")]  // configuration record past the end
     public void BadFileIsRefused(string hex)
     {
         Assert.False(TestWriter.Load(TestWriter.New("PIC16F84A"), hex));
