@@ -101,8 +101,8 @@ namespace W509e16
             ConfAddr2 = 0;
             ConfMask1 = 0x3fff;
             ConfMask2 = 0x3fff;
-            CalibAddrs = null;
-            CalibMasks = null;
+            CalibAddrs = new int[0];
+            CalibMasks = new short[0];
             ProgType = PGTYPE.Internal08;
             ProgTypeC = PGTYPE.Internal08;
             ProgWait = 40;
@@ -135,6 +135,8 @@ namespace W509e16
             {
                 string str = sr.ReadLine();
                 string[] temp = str.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
+                if (temp.Length == 0)
+                    continue;
                 if (temp[0] == "End")
                 {
                     break;
@@ -256,6 +258,7 @@ namespace W509e16
                 ProgMask = Ps.ProgMask;
                 ProgSize = Ps.ProgSize;
                 DataSize = Ps.DataSize;
+                DataAddr = Ps.DataAddr;
                 ConfDspSize = Ps.ConfDspSize;
                 ConfAddr1 = Ps.ConfAddr1;
                 ConfAddr2 = Ps.ConfAddr2;
@@ -271,6 +274,7 @@ namespace W509e16
                 ProgLatch = Ps.ProgLatch;
                 EraseType = Ps.EraseType;
                 EraseWait = Ps.EraseWait;
+                PaMask = Ps.PaMask;
                 CalBackUp = Ps.CalBackUp;
                 Family = Ps.Family;
                 return true;
@@ -293,8 +297,8 @@ namespace W509e16
                     {
                         str = sr.ReadLine();
                         temp = str.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    } while (sr.Peek() >= 0 && !(string.Equals(temp[0], "Begin", StringComparison.OrdinalIgnoreCase)));
-                    if ((string.Equals(temp[0], "Begin", StringComparison.OrdinalIgnoreCase)) && (temp.Length > 1))
+                    } while (sr.Peek() >= 0 && (temp.Length == 0 || !(string.Equals(temp[0], "Begin", StringComparison.OrdinalIgnoreCase))));
+                    if ((temp.Length > 1) && (string.Equals(temp[0], "Begin", StringComparison.OrdinalIgnoreCase)))
                     {
 
                         PicDevice newDev = new PicDevice(temp[1]);
@@ -659,7 +663,11 @@ namespace W509e16
                 if (pos < Device.DataSize)
                 {
                     for (i = 0; i < word.Length; i++)
+                    {
+                        if (pos >= Device.DataSize)
+                            return false;
                         DataMem[pos++] = word[i];
+                    }
                     if (pos > m_dataSize)
                     {
                         m_dataSize = pos;
@@ -675,7 +683,11 @@ namespace W509e16
                 if (pos < Device.ConfDspSize)
                 {
                     for (i = 0; i < word.Length; i++)
+                    {
+                        if (pos >= Device.ConfDspSize)
+                            return false;
                         ConfMem[pos++] = word[i];
+                    }
                     if (pos > m_configSize)
                     {
                         m_configSize = pos;
@@ -690,7 +702,11 @@ namespace W509e16
                 if (pos < Device.ProgSize)
                 {
                     for (i = 0; i < word.Length; i++)
+                    {
+                        if (pos >= Device.ProgSize)
+                            return false;
                         ProgMem[pos++] = word[i];
+                    }
                     if (pos > m_codeSize)
                     {
                         m_codeSize = pos;
@@ -772,6 +788,8 @@ namespace W509e16
                         flag = false;
                     tmp[j] = word[i];
                 }
+                if (j < 8)
+                    Array.Resize(ref tmp, j);
                 if (!flag)
                     hex.writeWord((uint)(addr + p), tmp);
             }
@@ -785,7 +803,8 @@ namespace W509e16
 
             writedata(hex, 0, ProgMem, Device.ProgMask);
             writedata(hex, (uint)Device.IDAddr, ConfMem, Device.ProgMask);
-            writedata(hex, (uint)Device.DataAddr, DataMem, Device.DataMask);
+            if (Device.DataSize > 0)
+                writedata(hex, (uint)Device.DataAddr, DataMem, Device.DataMask);
 
             sw.WriteLine(":00000001FF");
 

@@ -305,7 +305,10 @@ namespace W509e16
 						return false;
 					}
 					if (Memory.CalibDatas[i] != ((c | ~TargetDevice.CalibMasks[i]) & TargetDevice.ProgMask))
+					{
+						PowerDown();
 						return false;
+					}
 				}
 				else if (TargetDevice.CalibAddrs[i] > 0)
 				{
@@ -319,7 +322,10 @@ namespace W509e16
 						return false;
 					}
 					if (Memory.CalibDatas[i] != ((c | ~TargetDevice.CalibMasks[i]) & TargetDevice.ProgMask))
+					{
+						PowerDown();
 						return false;
+					}
 				}
 			}
 			PowerDown();
