@@ -120,8 +120,8 @@ namespace W509VCS
             ConfMask1 = 0x3FFF;
             ConfMask2 = 0x3FFF;
 
-            CalibAddrs = null;
-            CalibMasks = null;
+            CalibAddrs = new int[0];
+            CalibMasks = new short[0];
 
             // Program data format
             ProgType = PGTYPE.Internal08;
@@ -179,6 +179,8 @@ namespace W509VCS
                 strBuffer = sr.ReadLine();
                 string[] Key = strBuffer.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
 
+                if (Key.Length == 0)
+                    continue;
                 if (Key[0] == "End")
                     break;
 
@@ -352,11 +354,11 @@ namespace W509VCS
                     do
                     {
                         strBuffer = sr.ReadLine();
-                    } while (sr.Peek() >= 0 && !String.Equals(strBuffer.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[0], "Begin", StringComparison.OrdinalIgnoreCase));
+                    } while (sr.Peek() >= 0 && (strBuffer.Trim().Length == 0 || !String.Equals(strBuffer.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries)[0], "Begin", StringComparison.OrdinalIgnoreCase)));
 
                     // Loads the desired device that is selected from Resource file.
                     string[] s = strBuffer.Split(new char[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries);
-                    if (String.Equals(s[0], "Begin", StringComparison.OrdinalIgnoreCase) && s.Length > 1)
+                    if (s.Length > 1 && String.Equals(s[0], "Begin", StringComparison.OrdinalIgnoreCase))
                     {
                         PicDevice d = Load(s[1], sr);
                         if (d != null)

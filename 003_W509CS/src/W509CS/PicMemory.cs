@@ -87,6 +87,8 @@ namespace W509VCS {
                 {
                     foreach (short wordElement in word)
                     {
+                        if (retVal >= Device.DataSize)
+                            return false;
                         DataMem[retVal++] = wordElement;
                         if (retVal > m_dataSize)
                             m_dataSize = retVal;
@@ -102,6 +104,8 @@ namespace W509VCS {
                     {
                         foreach (short wordElement in word)
                         {
+                            if (retVal >= Device.ConfDspSize)
+                                return false;
                             ConfMem[retVal++] = wordElement;
                             if (retVal > m_configSize)
                                 m_configSize = retVal;
@@ -116,6 +120,8 @@ namespace W509VCS {
                     {
                         foreach (short wordElement in word)
                         {
+                            if (retVal >= Device.ProgSize)
+                                return false;
                             ProgMem[retVal++] = wordElement;
                             if (retVal > m_codeSize)
                                 m_codeSize = retVal;
