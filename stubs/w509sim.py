@@ -1,6 +1,6 @@
 #!/usr/bin/env python3
 # Stand-in for the Writer509 PIC programmer with a PIC on it (no real device here).
-# It answers the serial protocol of 001_Properties/src/PicCommand.cs on a pseudo-terminal,
+# It answers the serial protocol of PicCommand.cs on a pseudo-terminal,
 # on a simulated chip: what is written is stored and read back.
 #
 # usage: w509sim.py LINK [--baseline] [ADDRESS=VALUE ...]   (hex; below 0x2000 program memory,
