@@ -6,16 +6,16 @@ namespace W509CS
     {
         const int ConfigAddressBL = 0xfff;
 
-        PicDevice bv;
-        public PicDevice Device { get { return bv; } private set { bv = value; } }
-        short[] bw;
-        public short[] ProgMem { get { return bw; } set { bw = value; } }
-        short[] bx;
-        public short[] DataMem { get { return bx; } set { bx = value; } }
-        short[] bz;
-        public short[] ConfMem { get { return bz; } set { bz = value; } }
-        short[] ca;
-        public short[] CalibDatas { get { return ca; } set { ca = value; } }
+        PicDevice device;
+        public PicDevice Device { get { return device; } private set { device = value; } }
+        short[] progMem;
+        public short[] ProgMem { get { return progMem; } set { progMem = value; } }
+        short[] dataMem;
+        public short[] DataMem { get { return dataMem; } set { dataMem = value; } }
+        short[] confMem;
+        public short[] ConfMem { get { return confMem; } set { confMem = value; } }
+        short[] calibDatas;
+        public short[] CalibDatas { get { return calibDatas; } set { calibDatas = value; } }
         int m_codeSize = 0;
         int m_dataSize = 0;
         int m_configSize = 0;

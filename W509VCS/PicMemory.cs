@@ -82,16 +82,16 @@ namespace W509VCS {
         {
             if (addr >= Device.DataAddr)
             {
-                int retVal = (int)(addr - Device.DataAddr);
-                if (retVal < Device.DataSize)
+                int offset = (int)(addr - Device.DataAddr);
+                if (offset < Device.DataSize)
                 {
                     foreach (short wordElement in word)
                     {
-                        if (retVal >= Device.DataSize)
+                        if (offset >= Device.DataSize)
                             return false;
-                        DataMem[retVal++] = wordElement;
-                        if (retVal > m_dataSize)
-                            m_dataSize = retVal;
+                        DataMem[offset++] = wordElement;
+                        if (offset > m_dataSize)
+                            m_dataSize = offset;
                     }
                 }
                 else
@@ -99,32 +99,32 @@ namespace W509VCS {
             } else
                 if (addr >= Device.IDAddr)
                 {
-                    int retVal = (int)(addr - Device.IDAddr);
-                    if (retVal < Device.ConfDspSize)
+                    int offset = (int)(addr - Device.IDAddr);
+                    if (offset < Device.ConfDspSize)
                     {
                         foreach (short wordElement in word)
                         {
-                            if (retVal >= Device.ConfDspSize)
+                            if (offset >= Device.ConfDspSize)
                                 return false;
-                            ConfMem[retVal++] = wordElement;
-                            if (retVal > m_configSize)
-                                m_configSize = retVal;
+                            ConfMem[offset++] = wordElement;
+                            if (offset > m_configSize)
+                                m_configSize = offset;
                         }
                     } else
                         return false;
                 }
                 else
                 {
-                    int retVal = (int)addr;
-                    if (retVal < Device.ProgSize)
+                    int offset = (int)addr;
+                    if (offset < Device.ProgSize)
                     {
                         foreach (short wordElement in word)
                         {
-                            if (retVal >= Device.ProgSize)
+                            if (offset >= Device.ProgSize)
                                 return false;
-                            ProgMem[retVal++] = wordElement;
-                            if (retVal > m_codeSize)
-                                m_codeSize = retVal;
+                            ProgMem[offset++] = wordElement;
+                            if (offset > m_codeSize)
+                                m_codeSize = offset;
                         }
                     } else
                         return false;
@@ -137,14 +137,14 @@ namespace W509VCS {
         {
             if (addr >= 0xF000)
             {
-                int retVal = (int)(addr - 0xF000);
-                if (retVal < Device.DataSize)
+                int offset = (int)(addr - 0xF000);
+                if (offset < Device.DataSize)
                 {
                     foreach (short wordElement in word)
                     {
-                        DataMem[retVal++] = wordElement;
-                        if (retVal > m_dataSize)
-                            m_dataSize = retVal;
+                        DataMem[offset++] = wordElement;
+                        if (offset > m_dataSize)
+                            m_dataSize = offset;
                     }
                 }
                 else
@@ -152,28 +152,28 @@ namespace W509VCS {
             } else
                 if (addr >= 0x8000)
                 {
-                    int retVal = (int)(addr - 0x8000);
-                    if (retVal < Device.ConfDspSize)
+                    int offset = (int)(addr - 0x8000);
+                    if (offset < Device.ConfDspSize)
                     {
                         foreach (short wordElement in word)
                         {
-                            ConfMem[retVal++] = wordElement;
-                            if (retVal > m_configSize)
-                                m_configSize = retVal;
+                            ConfMem[offset++] = wordElement;
+                            if (offset > m_configSize)
+                                m_configSize = offset;
                         }
                     } else
                         return false;
                 }
                 else
                 {
-                    int retVal = (int)addr;
-                    if (retVal < Device.ProgSize)
+                    int offset = (int)addr;
+                    if (offset < Device.ProgSize)
                     {
                         foreach (short wordElement in word)
                         {
-                            ProgMem[retVal++] = wordElement;
-                            if (retVal > m_codeSize)
-                                m_codeSize = retVal;
+                            ProgMem[offset++] = wordElement;
+                            if (offset > m_codeSize)
+                                m_codeSize = offset;
                         }
                     }
                     else

@@ -156,9 +156,9 @@ namespace W509e16
 				byte[] bVer = new byte[32];
 				try
 				{
-					int notBytes = Serial.BytesToRead;
-					Serial.Read(bVer, 0, notBytes);
-					StrVer = (new ASCIIEncoding()).GetString(bVer).Substring(0, notBytes);
+					int nBytes = Serial.BytesToRead;
+					Serial.Read(bVer, 0, nBytes);
+					StrVer = (new ASCIIEncoding()).GetString(bVer).Substring(0, nBytes);
 				}
 				catch
 				{

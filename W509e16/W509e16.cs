@@ -533,8 +533,8 @@ namespace W509e16
                 ret += pos.ToString("X4") + ":\t";
                 for (int i = 0; i < 8 && pos < Pcnt; i++)
                 {
-                    int dmy = PMem[pos++] & Pmask;
-                    ret += dmy.ToString("X4") + "  ";
+                    int val = PMem[pos++] & Pmask;
+                    ret += val.ToString("X4") + "  ";
                 }
                 ret += Environment.NewLine;
             }
@@ -552,8 +552,8 @@ namespace W509e16
                     ret += pos.ToString("X4") + ":\t";
                     for (int i = 0; i < 8 && pos < Pcnt; i++)
                     {
-                        int dmy = PMem[pos++] & Pmask;
-                        ret += dmy.ToString("X2") + "  ";
+                        int val = PMem[pos++] & Pmask;
+                        ret += val.ToString("X2") + "  ";
                     }
                     ret += Environment.NewLine;
                 }
@@ -570,8 +570,8 @@ namespace W509e16
                 ret += pos.ToString("X4") + ":\t";
                 for (int i = 0; i < 8 && pos < Pcnt; i++)
                 {
-                    int dmy = PMem[pos++] & Pmask;
-                    ret += dmy.ToString("X4") + "  ";
+                    int val = PMem[pos++] & Pmask;
+                    ret += val.ToString("X4") + "  ";
                 }
                 ret += Environment.NewLine;
             }
@@ -771,7 +771,7 @@ namespace W509e16
             return true;
         }
 
-        void writedata(HexLine hex, uint addr, short[] word, short musk)
+        void writedata(HexLine hex, uint addr, short[] word, short mask)
         {
             short[] tmp = new short[8];
             bool flag;
@@ -784,7 +784,7 @@ namespace W509e16
                 flag = true;
                 for (j = 0; j < 8 && i < cnt; i++, j++)
                 {
-                    if (word[i] != musk)
+                    if (word[i] != mask)
                         flag = false;
                     tmp[j] = word[i];
                 }
