@@ -155,18 +155,18 @@ namespace W509CS {
 		// ---------------------------------------------------------------
 		protected bool PowerON() {
 			if ( TargetDevice.PowerUp == PWTYPE.VddBeforeVpp ) {
-				if ( SendCmd( W_BASE ) && SendCmd( W_SINGLE ) ) return true;
+				if ( SendCmd( W_BASE ) && SendCmd( W2_VDDUP ) ) return true;
 			} else {
-				if ( SendCmd( W_BASE ) && SendCmd( W_INTERNAL )) return true;
+				if ( SendCmd( W_BASE ) && SendCmd( W2_VDDUP2 )) return true;
 			}
 			return false;
 		}
 
 		protected bool PowerDown() {
 			if ( TargetDevice.PowerUp == PWTYPE.VddBeforeVpp ) {
-				if ( SendCmd( W_BASE ) && SendCmd( W_RECDAT ) ) return true;
+				if ( SendCmd( W_BASE ) && SendCmd( W2_VDDDN ) ) return true;
 			} else {
-				if ( SendCmd( W_BASE ) && SendCmd( W_SENDDATA ) ) return true;
+				if ( SendCmd( W_BASE ) && SendCmd( W2_VDDDN2 ) ) return true;
 			}
 			return false;
 		}
@@ -354,7 +354,7 @@ namespace W509CS {
 			byte b1, b2;
 
 			if ( SendCmd( W_RECDAT ) && 
-				 SendCmd( W_SENDDATA ) && RecvChar( out b1 ) && RecvChar( out b2 ) ) {
+				 SendCmd( P_READ_PRGMEM ) && RecvChar( out b1 ) && RecvChar( out b2 ) ) {
 				r = (short) ( ( b1 & 0x00ff ) + ( b2 * 256 ) );
 				return true;
 			}
@@ -518,7 +518,7 @@ namespace W509CS {
 			byte b1, b2;
 
 			if ( SendCmd( W_RECDAT ) && 
-				 SendCmd( W_EXTERNAL ) && RecvChar( out b1 ) && RecvChar( out b2 ) ) {
+				 SendCmd( P_READ_DATMEM ) && RecvChar( out b1 ) && RecvChar( out b2 ) ) {
 				r = (short) ( ( b1 & 0x00ff ) + ( b2 * 256 ) );
 				return true;
 			} else {
@@ -558,7 +558,7 @@ namespace W509CS {
 				 Setup( 0x01 ) && Setup( 0x07 ) &&
 				 InternalTime( P_BEGIN_PROG, (byte) TargetDevice.EraseWait ) && 
 				 Setup( 0x01 ) && Setup( 0x07 ) &&
-				 Setup( 0x0b ) &&
+				 Setup( P_ERASE_DATMEM ) &&
 				 InternalTime( 24, (byte) TargetDevice.EraseWait ) ) return true;
 			return false;
 		}
@@ -641,7 +641,7 @@ namespace W509CS {
 			short buffer;
 
 
-			if ( !( SendCmd( W_RECDAT_N ) && SendCmd( W_SENDDATA ) && 
+			if ( !( SendCmd( W_RECDAT_N ) && SendCmd( P_READ_PRGMEM ) && 
 					SendCmd( (byte) ( n & 0x00ff ) ) && 
 					SendCmd( (byte) ( ( n >> 8 ) & 0x00ff ) ) ) ) {
 				PowerDown();
@@ -720,13 +720,13 @@ namespace W509CS {
 			bool bRes = false;
 			switch ( TargetDevice.ProgType ) {
 			case PGTYPE.Internal08:
-				bRes = InternalTime( 8, (byte) w );
+				bRes = InternalTime( P_BEGIN_PROG, (byte) w );
 				break;
 			case PGTYPE.Internal18:
 				bRes = InternalTime( 24, (byte) w );
 				break;
 			case PGTYPE.External08:
-				bRes = ExternalTime( 8, 14, (byte) w );
+				bRes = ExternalTime( P_BEGIN_PROG, 14, (byte) w );
 				break;
 			case PGTYPE.External18:
 				bRes = ExternalTime( 24, 23, (byte) w );

@@ -71,7 +71,7 @@ namespace W509CS {
 			dst[ dst.Length - 1 ] = (short) ( buffer & m );
 
 			// read program memory
-			if ( !( SendCmd( W_RECDAT_N ) && SendCmd( W_SENDDATA ) && 
+			if ( !( SendCmd( W_RECDAT_N ) && SendCmd( P_READ_PRGMEM ) && 
 					SendCmd( (byte) ( n & 0x00ff ) ) && 
 					SendCmd( (byte) ( ( n >> 8 ) & 0x00ff ) ) ) ) {
 				PowerDown();

@@ -161,7 +161,7 @@ namespace W509VCS {
 
 		// 電源ON
 		bool PowerON() {
-			if (TargetDevice.PowerUp == 0) {
+			if (TargetDevice.PowerUp == PWTYPE.VddBeforeVpp) {
 				if (SendCmd(W_BASE) && SendCmd(W2_VDDUP)) {
 					return true;
 				}
@@ -173,7 +173,7 @@ namespace W509VCS {
 		}
 		// 電源OFF
 		bool PowerDown() {
-			if (TargetDevice.PowerUp == 0) {
+			if (TargetDevice.PowerUp == PWTYPE.VddBeforeVpp) {
 				if (SendCmd(W_BASE) && SendCmd(W2_VDDDN)) {
 					return true;
 				}
@@ -355,7 +355,7 @@ namespace W509VCS {
 			if (n == 1) {
 				return Increment();
 			}
-			if (SendCmd(P_INC_ADDR) == false) {
+			if (SendCmd(W_SINGLE_N) == false) {
 				return false;
 			}
 			if (SendCmd(P_INC_ADDR) == false) {

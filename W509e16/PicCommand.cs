@@ -172,12 +172,12 @@ namespace W509e16
 		{
 			if (TargetDevice.PowerUp == PWTYPE.VddBeforeVpp)
 			{
-				if (SendCmd(W_BASE) && SendCmd(W_SINGLE))
+				if (SendCmd(W_BASE) && SendCmd(W2_VDDUP))
 					return true;
 			}
 			else
 			{
-				if (SendCmd(W_BASE) && SendCmd(W_INTERNAL))
+				if (SendCmd(W_BASE) && SendCmd(W2_VDDUP2))
 					return true;
 			}
 			return false;
@@ -186,12 +186,12 @@ namespace W509e16
 		{
 			if (TargetDevice.PowerUp == PWTYPE.VddBeforeVpp)
 			{
-				if (SendCmd(W_BASE) && SendCmd(W_RECDAT))
+				if (SendCmd(W_BASE) && SendCmd(W2_VDDDN))
 					return true;
 			}
 			else
 			{
-				if (SendCmd(W_BASE) && SendCmd(W_SENDDATA))
+				if (SendCmd(W_BASE) && SendCmd(W2_VDDDN2))
 					return true;
 			}
 			return false;
@@ -202,7 +202,7 @@ namespace W509e16
 				return true;
 			PowerON();
 			if (!LoadConfig(0) ||
-				!Increment(P_INC_ADDR))
+				!Increment(6))
 			{
 				PowerDown();
 				return false;
@@ -397,7 +397,7 @@ namespace W509e16
 			r = 0;
 			byte a,b;
 			if (SendCmd(W_RECDAT) &&
-				SendCmd(W_SENDDATA) &&
+				SendCmd(P_READ_PRGMEM) &&
 				RecvChar(out a) &&
 				RecvChar(out b))
 			{
@@ -426,22 +426,22 @@ namespace W509e16
 				switch (TargetDevice.ProgType)
 				{
 					case PGTYPE.Internal08:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x08;
 					    bCmndBlck[2] = (Byte)0x00;
 						break;
 					case PGTYPE.Internal18:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x18;
 					    bCmndBlck[2] = (Byte)0x00;
 						break;
 					case PGTYPE.External08:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x08;
 					    bCmndBlck[2] = (Byte)0x0E;
 						break;
 					case PGTYPE.External18:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x18;
 					    bCmndBlck[2] = (Byte)0x17;
 						break;
@@ -496,22 +496,22 @@ namespace W509e16
 				switch (TargetDevice.ProgType)
 				{
 					case PGTYPE.Internal08:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x08;
 					    bCmndBlck[2] = (Byte)0x00;
 						break;
 					case PGTYPE.Internal18:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x18;
 					    bCmndBlck[2] = (Byte)0x00;
 						break;
 					case PGTYPE.External08:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x08;
 					    bCmndBlck[2] = (Byte)0x0E;
 						break;
 					case PGTYPE.External18:
-					    bCmndBlck[0] = (Byte)0x02;
+					    bCmndBlck[0] = P_LOAD_PRGMEM;
 					    bCmndBlck[1] = (Byte)0x18;
 					    bCmndBlck[2] = (Byte)0x17;
 						break;
@@ -691,7 +691,7 @@ namespace W509e16
 			int mask = TargetDevice.ProgMask;
 			short[] p = a_memory.ProgMem;
 			if (!SendCmd(W_RECDAT_N) ||
-				!SendCmd(W_SENDDATA) ||
+				!SendCmd(P_READ_PRGMEM) ||
 				!SendCmd((byte)(leng & 0xFF)) ||
 				!SendCmd((byte)((leng >> 8) & 0xFF)))
 			{
