@@ -3,7 +3,7 @@ using System.IO.Ports;
 using System.Threading;
 
 namespace W509CS {
-	class PicCommand : object {
+	class PicCommand {
 		// ---------------------------------------------------------------
 		// definition of command
 		// ---------------------------------------------------------------
@@ -103,7 +103,7 @@ namespace W509CS {
 
 		protected bool SendCmd( byte Cmnd ) {
 			byte[] buffer = new byte [1]; 
-			buffer [0] = (byte) Cmnd;
+			buffer [0] = Cmnd;
 
 			Serial.Write( buffer, 0, 1 );
 
@@ -333,7 +333,7 @@ namespace W509CS {
 		}
 
 		protected bool Setup( byte c ) {
-			if ( SendCmd( W_SINGLE ) && SendCmd( (byte) c ) ) {
+			if ( SendCmd( W_SINGLE ) && SendCmd( c ) ) {
 				return true;
 			}
 			return false;

@@ -96,7 +96,7 @@ namespace W509CS
             }
             else if (addr >= Device.IDAddr)
             {
-                if ((int)Device.Family == (int)PICFAMILY.PICBaseLineFamily
+                if (Device.Family == PICFAMILY.PICBaseLineFamily
                   && addr == ConfigAddressBL)
                 {
                     ConfMem[ConfMem.Length - 1] = word[0];

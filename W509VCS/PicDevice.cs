@@ -195,7 +195,7 @@ namespace W509VCS
                         // Informations
 
                         case "Default":
-                            Ptmp = SerchFromName((string)Key[1]);
+                            Ptmp = SerchFromName(Key[1]);
                             if (Ptmp != null)
                             {
                                 P = (PicDevice)Ptmp.MemberwiseClone();

@@ -7,43 +7,43 @@ namespace W509e16
 	class PicCommand
 	{
 		const int TRYTIME = 4;
-		const byte W_BASE		  = (Byte)0x00;
-		const byte W_SINGLE       = (Byte)0x01;
-		const byte W_RECDAT       = (Byte)0x02;
-		const byte W_INTERNAL     = (Byte)0x03;
-		const byte W_SENDDATA     = (Byte)0x04;
-		const byte W_EXTERNAL     = (Byte)0x05;
-		const byte W_SINGLE_N     = (Byte)0x06;
-		const byte W_RECDAT_N     = (Byte)0x07;
-		const byte W_ADVANC_W     = (Byte)0x08;
-		const byte W_SEND20       = (Byte)0x09;
-		const byte W_RECV8        = (Byte)0x0A;
-		const byte W_ADDRSET24    = (Byte)0x0B;
-		const byte W_TABLE_R_N    = (Byte)0x0C;
-		const byte W_WDATA_7      = (Byte)0x0D;
-		const byte W_EP_ADDR      = (Byte)0x0E;
-		const byte W_EP_READ_N    = (Byte)0x0F;
-		const byte W_EP_WRITE     = (Byte)0x10;
-		const byte W_EXP_BASE     = (Byte)0xFF;
+		const byte W_BASE		  = 0x00;
+		const byte W_SINGLE       = 0x01;
+		const byte W_RECDAT       = 0x02;
+		const byte W_INTERNAL     = 0x03;
+		const byte W_SENDDATA     = 0x04;
+		const byte W_EXTERNAL     = 0x05;
+		const byte W_SINGLE_N     = 0x06;
+		const byte W_RECDAT_N     = 0x07;
+		const byte W_ADVANC_W     = 0x08;
+		const byte W_SEND20       = 0x09;
+		const byte W_RECV8        = 0x0A;
+		const byte W_ADDRSET24    = 0x0B;
+		const byte W_TABLE_R_N    = 0x0C;
+		const byte W_WDATA_7      = 0x0D;
+		const byte W_EP_ADDR      = 0x0E;
+		const byte W_EP_READ_N    = 0x0F;
+		const byte W_EP_WRITE     = 0x10;
+		const byte W_EXP_BASE     = 0xFF;
 		/*W代替コマンド印字*/
-		const byte W2_VERSION     = (Byte)0x00;
-		const byte W2_VDDUP       = (Byte)0x01;
-		const byte W2_VDDDN       = (Byte)0x02;
-		const byte W2_VDDUP2      = (Byte)0x03;
-		const byte W2_VDDDN2      = (Byte)0x04;
-		const byte W2_CHGBPS      = (Byte)0xFF;
+		const byte W2_VERSION     = 0x00;
+		const byte W2_VDDUP       = 0x01;
+		const byte W2_VDDDN       = 0x02;
+		const byte W2_VDDUP2      = 0x03;
+		const byte W2_VDDDN2      = 0x04;
+		const byte W2_CHGBPS      = 0xFF;
 		/*PICライタ用標準コマンド*/
-		const byte P_LOAD_CONFIG	= (Byte)0x00;
-		const byte P_LOAD_PRGMEM	= (Byte)0x02;
-		const byte P_LOAD_DATMEM	= (Byte)0x03;
-		const byte P_READ_PRGMEM	= (Byte)0x04;
-		const byte P_READ_DATMEM	= (Byte)0x05;
-		const byte P_INC_ADDR 		= (Byte)0x06;
-		const byte P_BEGIN_PROG		= (Byte)0x08;
-		const byte P_ERASE_PGRMEM	= (Byte)0x09;
-		const byte P_ERASE_DATMEM 	= (Byte)0x0B;
+		const byte P_LOAD_CONFIG	= 0x00;
+		const byte P_LOAD_PRGMEM	= 0x02;
+		const byte P_LOAD_DATMEM	= 0x03;
+		const byte P_READ_PRGMEM	= 0x04;
+		const byte P_READ_DATMEM	= 0x05;
+		const byte P_INC_ADDR 		= 0x06;
+		const byte P_BEGIN_PROG		= 0x08;
+		const byte P_ERASE_PGRMEM	= 0x09;
+		const byte P_ERASE_DATMEM 	= 0x0B;
 		/*拡張コマンド*/
-		const byte PROG_VERIFY		= (Byte)0x20;
+		const byte PROG_VERIFY		= 0x20;
 		private bool m_bExpWriter;
 
 		private string m_strVer;
@@ -210,7 +210,7 @@ namespace W509e16
 			short c;
 			ReadProgMemory(out c);
 			PowerDown();
-			if (TargetDevice.IDword != ((Int16)(c & 0x3FE0)))
+			if (TargetDevice.IDword != (c & 0x3FE0))
 			{
 				return false;
 			}
@@ -401,7 +401,7 @@ namespace W509e16
 				RecvChar(out a) &&
 				RecvChar(out b))
 			{
-				r = (short)((ushort)(a & 0xFF) + (ushort)(b * 256));
+				r = (short)((a & 0xFF) + (b * 256));
 				return true;
 			}
 			return false;
@@ -427,23 +427,23 @@ namespace W509e16
 				{
 					case PGTYPE.Internal08:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x08;
-					    bCmndBlck[2] = (Byte)0x00;
+					    bCmndBlck[1] = 0x08;
+					    bCmndBlck[2] = 0x00;
 						break;
 					case PGTYPE.Internal18:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x18;
-					    bCmndBlck[2] = (Byte)0x00;
+					    bCmndBlck[1] = 0x18;
+					    bCmndBlck[2] = 0x00;
 						break;
 					case PGTYPE.External08:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x08;
-					    bCmndBlck[2] = (Byte)0x0E;
+					    bCmndBlck[1] = 0x08;
+					    bCmndBlck[2] = 0x0E;
 						break;
 					case PGTYPE.External18:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x18;
-					    bCmndBlck[2] = (Byte)0x17;
+					    bCmndBlck[1] = 0x18;
+					    bCmndBlck[2] = 0x17;
 						break;
 					default:
 						return false;
@@ -497,30 +497,30 @@ namespace W509e16
 				{
 					case PGTYPE.Internal08:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x08;
-					    bCmndBlck[2] = (Byte)0x00;
+					    bCmndBlck[1] = 0x08;
+					    bCmndBlck[2] = 0x00;
 						break;
 					case PGTYPE.Internal18:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x18;
-					    bCmndBlck[2] = (Byte)0x00;
+					    bCmndBlck[1] = 0x18;
+					    bCmndBlck[2] = 0x00;
 						break;
 					case PGTYPE.External08:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x08;
-					    bCmndBlck[2] = (Byte)0x0E;
+					    bCmndBlck[1] = 0x08;
+					    bCmndBlck[2] = 0x0E;
 						break;
 					case PGTYPE.External18:
 					    bCmndBlck[0] = P_LOAD_PRGMEM;
-					    bCmndBlck[1] = (Byte)0x18;
-					    bCmndBlck[2] = (Byte)0x17;
+					    bCmndBlck[1] = 0x18;
+					    bCmndBlck[2] = 0x17;
 						break;
 					default:
 						return false;
 				}
 			    bCmndBlck[3] = (Byte)TargetDevice.ProgWait;
 				if (TargetDevice.ProgLatch == 8)
-				    bCmndBlck[4] = (Byte)0xFF;
+				    bCmndBlck[4] = 0xFF;
 				else	bCmndBlck[4] = (byte)(TargetDevice.ProgLatch - 1);
 				byte CheckSum_R;
 				int j, i = 0;
@@ -541,7 +541,7 @@ namespace W509e16
 				if (SendCmd(W_ADVANC_W))
 				{
 					if (TargetDevice.ProgLatch == 8)
-					    bCmndBlck[4] = (Byte)0x03;
+					    bCmndBlck[4] = 0x03;
 					else	bCmndBlck[4] = (byte)(TargetDevice.ProgLatch - 1);
 					for (j = 5, i = 4; i < 8; i++)
 					{
@@ -604,13 +604,13 @@ namespace W509e16
 		{
 			if (LoadConfig(0x3FFF) && //Write 8x00 Erase userID & 8x3FF
 				Increment(0x07) &&
-				Setup((Byte)0x01) &&
-				Setup((Byte)0x07) &&
+				Setup(0x01) &&
+				Setup(0x07) &&
 				InternalTime(P_BEGIN_PROG, (byte)TargetDevice.EraseWait) && //Erase Program
-				Setup((Byte)0x01) &&
-				Setup((Byte)0x07) &&
+				Setup(0x01) &&
+				Setup(0x07) &&
 				Setup(P_ERASE_DATMEM) &&
-				InternalTime((Byte)0x18, (byte)TargetDevice.EraseWait))  //Erase EEPROM
+				InternalTime(0x18, (byte)TargetDevice.EraseWait))  //Erase EEPROM
 				return true;
 			return false;
 		}
@@ -625,7 +625,7 @@ namespace W509e16
 		private bool ChiperaseF88()
 		{
 			if (LoadConfig(0x3FFF) && //Write 8x00 Erase userID & 8x3FF
-				InternalTime((Byte)0x1F, (byte)TargetDevice.EraseWait))
+				InternalTime(0x1F, (byte)TargetDevice.EraseWait))
 				return true;
 			return false;
 		}
@@ -703,7 +703,7 @@ namespace W509e16
 			{
 				if (RecvChar(out a) && RecvChar(out b))
 				{
-					p[i] = (short)(((b * 256) + (ushort)(a & 0xFF)) & mask);
+					p[i] = (short)(((b * 256) + (a & 0xFF)) & mask);
 				}
 				else
 				{
@@ -782,16 +782,16 @@ namespace W509e16
 				    ret = InternalTime(P_BEGIN_PROG, (byte)waittime);
 					break;
 				case PGTYPE.Internal18:
-				    ret = InternalTime((Byte)0x18, (byte)waittime);
+				    ret = InternalTime(0x18, (byte)waittime);
 					break;
 				case PGTYPE.External08:
-				    ret = ExternalTime(P_BEGIN_PROG, (Byte)0x0E, (byte)waittime);
+				    ret = ExternalTime(P_BEGIN_PROG, 0x0E, (byte)waittime);
 					break;
 				case PGTYPE.External18:
-				    ret = ExternalTime((Byte)0x18, (Byte)0x17, (byte)waittime);
+				    ret = ExternalTime(0x18, 0x17, (byte)waittime);
 					break;
 				case PGTYPE.External18A:
-				    ret = ExternalTime((Byte)0x18, (Byte)0x0A, (byte)waittime);
+				    ret = ExternalTime(0x18, 0x0A, (byte)waittime);
 					break;
 			}
 			return ret;
