@@ -47,7 +47,6 @@ namespace W509CS
         public bool LoadFromFile(StreamReader sr)
         {
             HexLine hex = new HexLine(sr);
-            bool flag;
             int err = 0;
 
             while (err == 0)
@@ -57,9 +56,7 @@ namespace W509CS
 
                 if ((err = hex.ReadWord(out haddr, out word)) == 0)
                 {
-                    flag = Store(haddr, word);
-
-                    if (flag == false)
+                    if (!Store(haddr, word))
                         return false;
                 }
             }

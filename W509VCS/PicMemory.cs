@@ -53,7 +53,6 @@ namespace W509VCS {
             // Hex format file
             HexLine hexLine = new HexLine(sr);
 
-            bool hexret;
             int retVal = 0;
 
             while (retVal == 0)
@@ -66,8 +65,7 @@ namespace W509VCS {
                 // in the writer.
                 if (retVal == 0)
                 {
-                    hexret = Store(addr, word);
-                    if (!hexret)
+                    if (!Store(addr, word))
                         return false;
                 }
             }
