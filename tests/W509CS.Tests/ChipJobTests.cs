@@ -1,6 +1,6 @@
 using Xunit;
 
-// Jobs 3, 6 to 10 on a PIC16F84A in the stand-in writer (Writer509, PicCommand).
+// Check, write, verify, blank check and erase on a PIC16F84A in the stand-in writer (Writer509, PicCommand).
 public class MidRangeJobTests(MidRangeChip chip) : IClassFixture<MidRangeChip>
 {
     [Fact]
@@ -57,7 +57,7 @@ public class MidRangeJobTests(MidRangeChip chip) : IClassFixture<MidRangeChip>
     }
 }
 
-// Job 6: read what a chip already holds.
+// Read what a chip already holds.
 public class ReadJobTests(PresetChip chip) : IClassFixture<PresetChip>
 {
     [Fact]
@@ -70,7 +70,7 @@ public class ReadJobTests(PresetChip chip) : IClassFixture<PresetChip>
     }
 }
 
-// Job 10 on a PIC12F675: erase keeps the OSCCAL word and the bandgap bits.
+// Erase on a PIC12F675 keeps the OSCCAL word and the bandgap bits.
 public class CalibrationTests(CalibratedChip chip) : IClassFixture<CalibratedChip>
 {
     [Fact]
@@ -96,7 +96,7 @@ public class EnhancedJobTests(EnhancedChip chip) : IClassFixture<EnhancedChip>
     }
 }
 
-// Job 12: a baseline PIC12F509 (PicCommandBL).
+// A baseline PIC12F509 (PicCommandBL).
 public class BaselineJobTests(BaselineChip chip) : IClassFixture<BaselineChip>
 {
     [Fact]

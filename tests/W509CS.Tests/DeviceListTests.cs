@@ -4,7 +4,7 @@ using System.Text;
 using W509CS;
 using Xunit;
 
-// Job 2: the device file (PicDevice.LoadList, Load, SerchFromName). It replaces the list the
+// The device file (PicDevice.LoadList, Load, SerchFromName). It replaces the list the
 // other tests use, so it runs alone.
 [CollectionDefinition("DeviceList", DisableParallelization = true)]
 public class DeviceListCollection { }

@@ -1,7 +1,7 @@
 using System;
 using Xunit;
 
-// Jobs 4, 5 and 11: open and save a HEX file, dump the image (HexLine, PicMemory, Writer509).
+// Open and save a HEX file, dump the image (HexLine, PicMemory, Writer509).
 public class HexFileTests
 {
     [Fact]
